@@ -127,7 +127,8 @@ namespace GoogleSiteMapGen
                     string url = fullPathName.Substring(startIdx);
                     url = url.Replace('\\', '/');
 
-                    // Defaults apply to any page that has no settings line.
+                    // Defaults apply to any page that has no settings line, and in place of an
+                    // empty priority or change frequency field.
                     string priority = "0.2";
                     string changeFreq = "monthly";
                     bool includeInSitemap = true;
@@ -139,8 +140,10 @@ namespace GoogleSiteMapGen
                     {
                         SitemapUrlSetting setting = sitemapUrlSettingsByName[url];
                         includeInSitemap = setting.includeFile;
-                        priority = setting.priority;
-                        changeFreq = setting.changeFreq;
+                        if (!String.IsNullOrEmpty(setting.priority))
+                            priority = setting.priority;
+                        if (!String.IsNullOrEmpty(setting.changeFreq))
+                            changeFreq = setting.changeFreq;
                     }
 
                     if (includeInSitemap)
@@ -261,8 +264,7 @@ namespace GoogleSiteMapGen
                             }
 
                             // Priority and change frequency are written out as read, with no range
-                            // check. An empty field produces an empty element in place of the
-                            // default.
+                            // check. An empty field leaves the default.
                             string priority = lineParts[2];
                             string changeFreq = lineParts[3];
 

@@ -137,8 +137,8 @@ namespace GoogleSiteMapGen.Tests
             Assert.Equal("daily", (string)Url("news/top.htm").Element(Ns + "changefreq"));
             Assert.Equal("0.2", (string)Url("short.htm").Element(Ns + "priority"));
             Assert.Equal("monthly", (string)Url("slash.htm").Element(Ns + "changefreq"));
-            Assert.Equal("", (string)Url("empty.htm").Element(Ns + "priority"));
-            Assert.Equal("", (string)Url("empty.htm").Element(Ns + "changefreq"));
+            Assert.Equal("0.2", (string)Url("empty.htm").Element(Ns + "priority"));
+            Assert.Equal("monthly", (string)Url("empty.htm").Element(Ns + "changefreq"));
         }
 
         [Fact]
